@@ -1,0 +1,4 @@
+// Stand-in for the POS host's API.
+namespace Resto.Front.Api.Data.Common;
+
+public sealed record EntityChangedEventArgs<T>(T Entity);
