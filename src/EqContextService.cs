@@ -188,6 +188,7 @@ public sealed class EqContextService : IEqContextService, IDisposable
                 _logger.Fatal(
                     "В заказе {Num}:{Id} изменился клиент, Id прошлого {LastClientId}, Id нового {NewClientId}",
                     args.Entity.Number, args.Entity.Id, queueItem.ClientId, client?.Id);
+                queueItem.ClientId = client?.Id;
 
                 if (client is not null)
                 {
