@@ -22,7 +22,7 @@ public sealed class RemoteConfigurationService<T> : IDisposable
     public RemoteConfigurationService(string path)
     {
         _path = Path.GetFullPath(path);
-        _current = Read();
+        _current = Read()!;
         _watcher = new FileSystemWatcher(Path.GetDirectoryName(_path)!, Path.GetFileName(_path));
         _watcher.Changed += OnFileChanged;
         _watcher.Created += OnFileChanged;
@@ -32,22 +32,28 @@ public sealed class RemoteConfigurationService<T> : IDisposable
 
     public T Get() => _current;
 
-    private T Read() => JsonConvert.DeserializeObject<T>(File.ReadAllText(_path))!;
+    private T? Read() => JsonConvert.DeserializeObject<T>(File.ReadAllText(_path));
 
     private void OnFileChanged(object sender, FileSystemEventArgs e)
     {
         lock (_changed)
         {
+            T? config;
             try
             {
-                _current = Read();
+                config = Read();
             }
             catch (Exception ex) when (ex is IOException or JsonException)
             {
-                // The file is still being written; the event for the finished write reads it.
-                return;
+                config = default;
             }
-            _changed.OnNext(_current);
+
+            // A file that is still being written reads as empty or broken; the event for the finished write reads it.
+            if (config is not null)
+            {
+                _current = config;
+                _changed.OnNext(config);
+            }
         }
     }
 
