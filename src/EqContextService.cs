@@ -180,24 +180,22 @@ public sealed class EqContextService : IEqContextService, IDisposable
 
             var client = GetClient(args.Entity);
 
-            // A mismatch covers a client that was added, replaced or removed. When a client is
-            // set, the tag is replaced once the lookup finishes. When the client is removed, the
-            // old tag is cleared at once.
+            // A mismatch covers a client that was added, replaced or removed. The new client and
+            // name are published at once with the old tag cleared; when a client is set, its tag
+            // follows once the lookup finishes.
             if (queueItem.ClientId != client?.Id)
             {
                 _logger.Fatal(
                     "В заказе {Num}:{Id} изменился клиент, Id прошлого {LastClientId}, Id нового {NewClientId}",
                     args.Entity.Number, args.Entity.Id, queueItem.ClientId, client?.Id);
                 queueItem.ClientId = client?.Id;
+                queueItem.GuestName = client?.Name;
+                queueItem.LoyaltyTag = null;
+                NotifyChanged();
 
                 if (client is not null)
                 {
                     StartSetLoyaltyTag(queueItem.KitchenOrderId, client.Id);
-                }
-                else
-                {
-                    queueItem.LoyaltyTag = null;
-                    NotifyChanged();
                 }
             }
         }
@@ -265,6 +263,12 @@ public sealed class EqContextService : IEqContextService, IDisposable
                     NotifyChanged();
                 }
             }
+            return;
+        }
+
+        // Like the initial build, a kitchen order with an empty base order id is skipped.
+        if (args.Entity.BaseOrderId == default)
+        {
             return;
         }
 

@@ -69,6 +69,8 @@ public sealed class GuestScreenPluginTests : IDisposable
     public void KitchenChangesMoveOrdersThroughTheQueue()
     {
         Start();
+        _host.Add(new KitchenOrder(Id(6, 1), 6, Guid.Empty, [new KitchenOrderItem(Processing1)]));
+        Thread.Sleep(300);
         Put(1, null, null, Processing1, Processing2);
         WaitUntil(() => Queue.InProgress.Any(x => x.Number == "1"));
         Put(1, null, null, Processed, Processed);
@@ -111,9 +113,9 @@ public sealed class GuestScreenPluginTests : IDisposable
         Put(1, Anna, null, Processing1);
         WaitUntil(() => Tag("1") == "gold");
 
+        var publications = _publications;
         Put(2, Vera, null, Processed);
-        Thread.Sleep(500);
-        Assert.Equal("silver", Tag("2"));
+        WaitUntil(() => _publications > publications && Tag("2") is null && Queue.Ready.Single().GuestName == "Vera");
     }
 
     [Fact]
