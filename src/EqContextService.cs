@@ -374,14 +374,7 @@ public sealed class EqContextService : IEqContextService, IDisposable
             return null;
         }
 
-        var client = _operationService.TryGetClientById(clientId);
-
-        if (client is null)
-        {
-            return null;
-        }
-
-        return client;
+        return _operationService.TryGetClientById(clientId);
     }
 
     /// <summary>
